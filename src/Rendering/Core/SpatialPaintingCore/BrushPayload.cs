@@ -1,0 +1,7 @@
+namespace SpatialPainting;
+
+public enum BrushMode
+{
+    ObjectSphere,
+    UvSquare,
+}
