@@ -188,7 +188,7 @@ public partial class SpatialPaintingDemo : Node3D
             }
             else if (k.Keycode == Key.B)
             {
-                _brush = _brush == BrushMode.UvSquare ? BrushMode.ObjectSquare : BrushMode.UvSquare;
+                _brush = _brush == BrushMode.UvSquare ? BrushMode.ObjectSphere : BrushMode.UvSquare;
                 if (_painter != null)
                 {
                     _painter.Brush = _brush;
