@@ -107,8 +107,7 @@ public sealed class GlobalClassAttribute : Attribute { }
 
 /// <summary>Shows a property in the editor.</summary>
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
-public sealed class ExportAttribute(PropertyHint hint = PropertyHint.None, string hintString = "") : Attribute
+public sealed class ExportAttribute : Attribute
 {
-    public PropertyHint Hint { get; } = hint;
-    public string HintString { get; } = hintString;
+    public ExportAttribute(PropertyHint hint = PropertyHint.None, string hintString = "") { }
 }

@@ -31,7 +31,6 @@ public record struct Vector3(float X, float Y, float Z)
     public static Vector3 operator -(Vector3 a) => new(-a.X, -a.Y, -a.Z);
     public static Vector3 operator *(Vector3 a, Vector3 b) => new(a.X * b.X, a.Y * b.Y, a.Z * b.Z);
     public static Vector3 operator *(Vector3 a, float s) => new(a.X * s, a.Y * s, a.Z * s);
-    public static Vector3 operator *(float s, Vector3 a) => a * s;
 }
 
 /// <summary>RGBA colour, components as floats.</summary>

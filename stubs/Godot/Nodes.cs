@@ -23,7 +23,7 @@ public class Node : GodotObject
 
     public Node? GetParent() => _parent;
     public SceneTree GetTree() => _tree!;
-    public Viewport GetViewport() => _tree!.Root;
+    public Viewport GetViewport() => _tree?.Root!;
     public bool IsInsideTree() => _tree != null;
 
     public Collections.Array<Node> GetChildren()

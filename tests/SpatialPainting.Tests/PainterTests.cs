@@ -76,7 +76,7 @@ public class PainterTests
         Assert.Equal(painter.BrushRadius, brush.GetShaderParameter("radius").Obj);
         Assert.Equal(1f, brush.GetShaderParameter("strength").Obj);
         Assert.Equal(painter.NormalReject, brush.GetShaderParameter("normal_reject").Obj);
-        SurfaceMapBaker.Maps maps = SurfaceMapBaker.GetOrBake(mesh.Mesh, 64)!;
+        SurfaceMapBaker.Maps maps = SurfaceMapBaker.GetOrBake(mesh.Mesh!, 64)!;
         Assert.Equal(new Texture2D[] { maps.Position, maps.Normal }, sources);
     }
 

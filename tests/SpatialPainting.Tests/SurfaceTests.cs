@@ -59,7 +59,7 @@ public class SurfaceTests
             out Vector2 uv, out Vector3 hit, out Vector3 normal));
         AssertNear(new Vector3(3.6f, 0.2f, 0.25f), hit, 1e-4f);
         AssertNear(new Vector3(0, 0, 1), normal, 1e-4f);
-        Image pos = SurfaceMapBaker.GetOrBake(mesh.Mesh, 64)!.Position.GetImage();
+        Image pos = SurfaceMapBaker.GetOrBake(mesh.Mesh!, 64)!.Position.GetImage();
         AssertNear(new Vector3(0.3f, 0.2f, 0.5f), Xyz(pos.GetPixel((int)(uv.X * 64), (int)(uv.Y * 64))), 0.05f);
 
         Assert.False(MeshUvRaycaster.TryGetUv(new Vector3(3, 2, 5), new Vector3(0, 0, -1), mesh, out _, out _, out _));
