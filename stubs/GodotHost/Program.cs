@@ -44,7 +44,7 @@ namespace GodotHost
 
         public SceneTree Tree { get; } = new();
         public bool Quit { get; private set; }
-        public IEnumerable<Node> Nodes => All(Tree.Root);
+        public IEnumerable<Node> Nodes => Tree.Root.Subtree();
         public MeshSurfacePainter? Painter => Nodes.OfType<MeshSurfacePainter>().FirstOrDefault();
 
         /// <summary>Pushes the line's event through the root viewport and runs a frame, or waits; false if unreadable.</summary>
@@ -98,8 +98,6 @@ namespace GodotHost
             }
             return changed.ToString();
         }
-
-        private static IEnumerable<Node> All(Node node) => node.GetChildren().SelectMany(All).Prepend(node);
 
         private static int PaintedTexels(DrawableTexture2D mask, int size)
         {
