@@ -23,7 +23,7 @@ public class ArrayMesh : Mesh
 
 /// <summary>
 /// A mesh generated from its properties on first use: one indexed triangle surface
-/// with unit normals and UV0. Triangles wind counter-clockwise seen from outside.
+/// with unit normals and UV0. Triangles wind clockwise seen from outside, as Godot's front faces do.
 /// </summary>
 public abstract class PrimitiveMesh : Mesh
 {
@@ -99,8 +99,8 @@ public abstract class PrimitiveMesh : Mesh
     private void AddTriangle(int a, int b, int c)
     {
         Vector3 face = (_verts[b] - _verts[a]).Cross(_verts[c] - _verts[a]);
-        bool inward = face.Dot(_normals[a] + _normals[b] + _normals[c]) < 0;
-        _indices.AddRange(inward ? [a, c, b] : [a, b, c]);
+        bool counterClockwise = face.Dot(_normals[a] + _normals[b] + _normals[c]) > 0;
+        _indices.AddRange(counterClockwise ? [a, c, b] : [a, b, c]);
     }
 }
 

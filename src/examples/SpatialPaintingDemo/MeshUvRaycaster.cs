@@ -100,7 +100,7 @@ public static class MeshUvRaycaster
                 best = d;
                 uv = uvs[ia] * w.X + uvs[ib] * w.Y + uvs[ic] * w.Z;
                 hitPos = worldHit;
-                normalLocal = (b - a).Cross(c - a);
+                normalLocal = (c - a).Cross(b - a);
                 normal = (n2wBasis * normalLocal).Normalized();
                 found = true;
             }
