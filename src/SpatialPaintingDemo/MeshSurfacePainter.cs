@@ -160,7 +160,7 @@ public partial class MeshSurfacePainter : Node
         if (!_ready) return false;
 
         if (!MeshUvRaycaster.TryGetUv(rayOrigin, rayDir, TargetMesh,
-                out var uv, out var localPos, out var localNrm))
+                out var uv, out var worldPos, out var worldNrm))
             return false;
 
         // UvSquare stamps straight into texture space around the hit UV.
@@ -175,11 +175,10 @@ public partial class MeshSurfacePainter : Node
         var n = SampleBakedNormal(uv);
         if (n.LengthSquared() < 0.25f)
         {
-            var gt = TargetMesh.GlobalTransform;
-            n = gt.Basis.Inverse() * localNrm;
+            n = TargetMesh.GlobalTransform.Basis.Inverse() * worldNrm;
         }
 
-        StampSphere(TargetMesh.GlobalTransform.AffineInverse() * localPos,
+        StampSphere(TargetMesh.GlobalTransform.AffineInverse() * worldPos,
             n.Normalized(), amount);
         return true;
     }
