@@ -1,5 +1,4 @@
 using Godot;
-using System;
 
 namespace SpatialPainting;
 
@@ -42,14 +41,13 @@ public partial class SpatialPaintingDemo : Node3D
     {
         0 => new TorusMesh { InnerRadius = 0.28f, OuterRadius = 0.62f },
         1 => new SphereMesh { Radius = 0.62f, Height = 1.24f },
-        2 => new BoxMesh { Size = new Vector3(1.0f, 1.0f, 1.0f) },
+        2 => new BoxMesh { Size = Vector3.One },
         _ => new CapsuleMesh { Radius = 0.36f, Height = 1.45f },
     };
 
     public override void _Ready()
     {
-        Node? ppm = GetNodeOrNull("/root/PostProcessorManager");
-        HideCanvasLayers(ppm);
+        HideCanvasLayers(GetNodeOrNull("/root/PostProcessorManager"));
 
         // Seal the inherited host shell before building the scene.
         SealHostShell();
@@ -58,9 +56,9 @@ public partial class SpatialPaintingDemo : Node3D
         var env = new Godot.Environment
         {
             BackgroundMode = Godot.Environment.BGMode.Color,
-            BackgroundColor = new Godot.Color(0.05f, 0.07f, 0.08f),
+            BackgroundColor = new Color(0.05f, 0.07f, 0.08f),
             AmbientLightSource = Godot.Environment.AmbientSource.Color,
-            AmbientLightColor = new Godot.Color(0.22f, 0.24f, 0.27f),
+            AmbientLightColor = new Color(0.22f, 0.24f, 0.27f),
             AmbientLightEnergy = 0.7f,
         };
         AddChild(new WorldEnvironment { Environment = env });

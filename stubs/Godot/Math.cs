@@ -19,6 +19,7 @@ public record struct Vector3(float X, float Y, float Z)
 {
     public static Vector3 Zero => default;
     public static Vector3 Up => new(0, 1, 0);
+    public static Vector3 One => new(1, 1, 1);
     public readonly float this[int axis] => axis == 0 ? X : axis == 1 ? Y : Z;
     public readonly float Dot(Vector3 b) => X * b.X + Y * b.Y + Z * b.Z;
     public readonly Vector3 Cross(Vector3 b) => new(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X);
