@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Godot;
 
@@ -46,9 +45,8 @@ public static class SurfaceMapBaker
     public static Maps? Bake(Mesh mesh, int resolution)
     {
         if (mesh == null || resolution <= 0) return null;
-        int res = resolution;
-        var pos = Image.CreateEmpty(res, res, false, Image.Format.Rgbah); // half-float: positions are world units, not 0..1
-        var nrm = Image.CreateEmpty(res, res, false, Image.Format.Rgbah);
+        var pos = Image.CreateEmpty(resolution, resolution, false, Image.Format.Rgbah); // half-float: positions are world units, not 0..1
+        var nrm = Image.CreateEmpty(resolution, resolution, false, Image.Format.Rgbah);
         pos.Fill(new Color(0, 0, 0, 0));
         nrm.Fill(new Color(0, 0, 0, 0));
         Aabb bounds = default;
@@ -75,7 +73,7 @@ public static class SurfaceMapBaker
                 int i0 = idx.Length != 0 ? idx[t * 3] : t * 3;
                 int i1 = idx.Length != 0 ? idx[t * 3 + 1] : t * 3 + 1;
                 int i2 = idx.Length != 0 ? idx[t * 3 + 2] : t * 3 + 2;
-                covered += RasterTri(pos, nrm, res,
+                covered += RasterTri(pos, nrm, resolution,
                     uvs[i0], uvs[i1], uvs[i2],
                     verts[i0], verts[i1], verts[i2],
                     Nrm(norms, i0), Nrm(norms, i1), Nrm(norms, i2),
@@ -84,7 +82,7 @@ public static class SurfaceMapBaker
         }
         if (!boundsInit) return null;
 
-        int texels = res * res;
+        int texels = resolution * resolution;
         return new Maps
         {
             Position = ImageTexture.CreateFromImage(pos),
@@ -124,7 +122,7 @@ public static class SurfaceMapBaker
                 if (wa < eps || wb < eps || wc < eps) continue;
 
                 Vector3 wpos = p0 * wa + p1 * wb + p2 * wc;
-                Vector3 wnrm = (n0 * wa + n1 * wb + n2 * wc);
+                Vector3 wnrm = n0 * wa + n1 * wb + n2 * wc;
                 wnrm = wnrm.LengthSquared() > 1e-12f ? wnrm.Normalized() : Vector3.Up;
 
                 bool alreadyCovered = pos.GetPixel(x, y).A > 0f;
