@@ -36,7 +36,6 @@ public static class MeshUvRaycaster
         }
 
         float best = float.MaxValue;
-        Vector3 normalLocal = Vector3.Up;
         bool found = false;
         // Normals get the inverse-transpose of the mesh transform's basis,
         // not the transform's own basis: under non-uniform scale the two
@@ -100,7 +99,7 @@ public static class MeshUvRaycaster
                 best = d;
                 uv = uvs[ia] * w.X + uvs[ib] * w.Y + uvs[ic] * w.Z;
                 hitPos = worldHit;
-                normalLocal = (c - a).Cross(b - a);
+                Vector3 normalLocal = (c - a).Cross(b - a);
                 normal = (n2wBasis * normalLocal).Normalized();
                 found = true;
             }
