@@ -4,8 +4,8 @@ using Godot;
 namespace SpatialPainting;
 
 /// <summary>
-/// Rasterises a mesh's UV0 layout into a world-position texture and a
-/// world-normal texture — the data a surface-space brush (and any other
+/// Rasterises a mesh's UV0 layout into a mesh-space position texture and a
+/// mesh-space normal texture — the data a surface-space brush (and any other
 /// "project onto the surface" logic) needs, instead of relying on camera
 /// rays alone.
 ///
@@ -18,12 +18,12 @@ namespace SpatialPainting;
 /// </summary>
 public static class SurfaceMapBaker
 {
-    /// <summary>Position-map + normal-map textures for one surface, UV0 -> world.</summary>
+    /// <summary>Position-map + normal-map textures for one surface, UV0 -> mesh space.</summary>
     public sealed class Maps
     {
         public ImageTexture Position { get; init; } = null!;
         public ImageTexture Normal { get; init; } = null!;
-        /// <summary>World-space bounds enclosing every baked position texel.</summary>
+        /// <summary>Mesh-space bounds enclosing every baked position texel.</summary>
         public Aabb Bounds { get; init; }
         /// <summary>Fraction of texels that landed on some surface (0..1).</summary>
         public float Coverage { get; init; }
